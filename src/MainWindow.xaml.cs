@@ -82,7 +82,7 @@ namespace RenvaNex
 
         }
 
-        FileSystemWatcher watcher;
+        List<FileSystemWatcher> watchList = new List<FileSystemWatcher>();
 
 
         object fileLock = new object();
@@ -100,7 +100,9 @@ namespace RenvaNex
 
             // There is one watcher per pattern, since a watcher's Filter takes a single pattern.
             var patterns = new string[] { "*FISC.txt", "*.VUL" };
-            var watchList = new List<FileSystemWatcher>();
+            // The window keeps its watchers, and a second call (Salva) replaces those of the first.
+            watchList.ForEach(w => w.Dispose());
+            watchList.Clear();
 
             foreach (var pattern in patterns)
             {
