@@ -30,19 +30,18 @@ public class CeFCom
         var tcp = new TcpClient();
         try
         {
-            if (!tcp.ConnectAsync(ip, port).Wait(TimeoutMs))
+            if (tcp.ConnectAsync(ip, port).Wait(TimeoutMs))
             {
-                tcp.Dispose();
-                return 105;
+                _tcp = tcp;
+                return Attach(tcp.GetStream());
             }
         }
         catch (Exception)
         {
-            tcp.Dispose();
-            return 105;
+            // Refused or unreachable: the port stays closed.
         }
-        _tcp = tcp;
-        return Attach(tcp.GetStream());
+        tcp.Dispose();
+        return 105;
     }
 
     public int CEFOpen(int baudRate, int dataBits, StopBits stopBits, Parity parity, string portName, Handshake handshake, bool dtr, bool rts)

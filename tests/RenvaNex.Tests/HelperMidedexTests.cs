@@ -21,11 +21,12 @@ public class HelperMidedexTests : IDisposable
 {
     readonly PrinterListener printer = new PrinterListener(0);
 
+    static HelperMidedexTests() => uLogger.initLogger();
+
     public HelperMidedexTests()
     {
         // The program runs on Italian Windows and formats amounts with the decimal comma.
         CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("it-IT");
-        uLogger.initLogger();
         Settings.Default.Ip = "127.0.0.1";
         Settings.Default.Porta = printer.Port;
     }
