@@ -62,9 +62,9 @@ public class PrinterListener : IDisposable
     void Serve(TcpClient client)
     {
         using (client)
-        using (var reader = new StreamReader(client.GetStream(), Encoding.Latin1))
         {
             var stream = client.GetStream();
+            var reader = new StreamReader(stream, Encoding.Latin1);
             try
             {
                 string line;
