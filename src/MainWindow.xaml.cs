@@ -201,7 +201,7 @@ namespace RenvaNex
             {
                 if (midedexLines[i].StartsWith("F:SUB:TOT"))
                     subTotIndex = i;
-                else if (midedexLines[i].StartsWith("F:SCO:FIS"))
+                else if (midedexLines[i].StartsWith("F:SCO:FIS") && subTotIndex != -1)
                 {
                     customerFiscLine = midedexLines[i];
                     continue; // ESCO CODICE FISCALE CLIENTE DALL'ARRAY PERCHE' IL MESSAGGIO VIENE SOSTITUITO DOPO LA CHIUSURA DEL SUB TOTALE
@@ -214,7 +214,7 @@ namespace RenvaNex
             }
 
             // Without both markers the input comes back unchanged, and an empty array takes this
-            // path too.
+            // path too. A fiscal line before the subtotal is already in place and is kept there.
             if (customerFiscLine == null || subTotIndex == -1) return midedexLines;
 
             originalLines2[originalLines2.Length - 1] = midedexLines[midedexLines.Length - 1];
