@@ -160,13 +160,13 @@ namespace RenvaNex
             {
                 try
                 {
-                    // Exceptions here are only logged. Success keeps whatever value was set before
-                    // the throw.
+                    // An exception here is logged and fails the command.
                     Transmit(response);
                 }
                 catch (Exception e)
                 {
                     uLogger.WriteToLogger(LogEventLevel.Warning, "Errore generico durante l'invio dei dati: " + e.Message);
+                    response.Success = false;
                 }
 
                 if (response.Success == true)
@@ -232,11 +232,12 @@ namespace RenvaNex
         }
 
         /// <summary>
-        /// Replaces the current instance. The returned text reports only whether the serial port
-        /// opened.
+        /// Closes and replaces the current instance. The returned text reports only whether the
+        /// serial port opened.
         /// </summary>
         public static string OpenCOM(int baudRate, int dataBits, StopBits stopBits, Parity parity, string portName, Handshake handshake, bool dtr, bool rts)
         {
+            _CeFCom?.CEFClose();
             _CeFCom = new CeFCom();
             _CeFCom.CEFOpen(baudRate, dataBits, stopBits, parity, portName, handshake, dtr, rts);
             return "Seriale Connessa: " + _CeFCom.SerialPortIsOpened;
@@ -441,19 +442,23 @@ namespace RenvaNex
                 if (operation == "OPN")
                 {
                     // Two-step void. Step 0 asks the printer, and a '2' at index 4 of the reply
-                    // means the document was not found. Step 1 performs the void. These writes go
-                    // straight to CeFCom, without the retry loop or error check.
+                    // means the document was not found. Step 1 performs the void. Both go through
+                    // WriteAndRead, so a printer error fails the void, and one at step 0 stops it.
                     if (comandoSplit[3] == "ANNU")
                     {
                         expectedDocument = DocumentTypes.AnnulloRt;
 
                         CustomPacket = AnnulloDocumentoRT(comandoSplit, 0);
 
-                        _CeFCom.CEFWrite(CustomPacket);
-                        String returnedPacket = "";
-                        _CeFCom.CEFRead(CustomPacket.Substring(0, 4), out returnedPacket);
+                        response.ConvertedCommand = CustomPacket;
+                        WriteAndRead(response, out String returnedPacket);
 
-                        if (returnedPacket[4] == '2')
+                        if (!response.Success)
+                        {
+                            return "";
+                        }
+
+                        if (returnedPacket.Length > 4 && returnedPacket[4] == '2')
                         {
                             response.Success = false;
                             response.Message = "Impossibile effettuare l'annullo, documento non trovato";
@@ -464,14 +469,13 @@ namespace RenvaNex
 
                         CustomPacket = AnnulloDocumentoRT(comandoSplit, 1);
 
-                        _CeFCom.CEFWrite(CustomPacket);
-                        returnedPacket = "";
-                        _CeFCom.CEFRead(CustomPacket.Substring(0, 4), out returnedPacket);
+                        response.ConvertedCommand = CustomPacket;
+                        WriteAndRead(response, out returnedPacket);
                     }
                     else
                     {
-                        // Steps 0 and 8 are sent in that order through WriteAndRead. A '2' at
-                        // index 7 of either reply stops with document not found.
+                        // Steps 0 and 8 are sent in that order through WriteAndRead. A failed step,
+                        // or a '2' at index 7 of its reply (document not found), stops the return.
                         int[] opeNum = { 0, 8 };
                         expectedDocument = DocumentTypes.ResoRt;
 
@@ -485,7 +489,12 @@ namespace RenvaNex
 
                             Console.WriteLine("Reso: " + read);
 
-                            if (read[7] == '2')
+                            if (!response.Success)
+                            {
+                                return "";
+                            }
+
+                            if (read.Length > 7 && read[7] == '2')
                             {
                                 response.Success = false;
                                 response.Message = "Impossibile effettuare il reso, documento non trovato";
@@ -504,13 +513,16 @@ namespace RenvaNex
                 }
                 else if (operation == "END")
                 {
-                    // 3011 then 3013 are written directly, without the retry loop or error check.
+                    // 3011 then 3013 are written directly, without the retry loop. A printer error
+                    // in either reply fails the command, and 3013 is sent all the same.
                     String read = "";
                     _CeFCom.CEFWrite("3011");
                     _CeFCom.CEFRead("3011", out read);
+                    CheckErrors(read, response);
                     read = "";
                     _CeFCom.CEFWrite("3013");
                     _CeFCom.CEFRead("3013", out read);
+                    CheckErrors(read, response);
                     expectedDocument = null;
                 }
             }
@@ -1024,7 +1036,7 @@ namespace RenvaNex
             MidedexResponse statusCommand = new MidedexResponse { ConvertedCommand = "1021" };
             WriteAndRead(statusCommand, out String read);
 
-            if (statusCommand.Success && read.Length > 7)
+            if (statusCommand.Success && read.Length > 8)
             {
                 switch (read.Substring(7, 2))
                 {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using CustomPrinter;
 using RenvaNex;
 using RenvaNex.Entity;
@@ -111,6 +112,10 @@ public class HelperMidedexTests : IDisposable
             "3011",
             "3013",
         }, printer.Received);
+
+        // A printer error in the closing replies fails the line.
+        printer.AnswerNext("3011", "301ERR07XY");
+        Assert.False(HelperMidedex.MidedexToCustom("F:ORT:END").Success);
     }
 
     [Fact]
@@ -119,19 +124,27 @@ public class HelperMidedexTests : IDisposable
         Open();
 
         AllSucceeded(Send("F:ORT:OPN:ANNU:0001:0002:12-05-2024"));
+        // A reply too short to hold the not-found digit is not read as not found.
+        printer.AnswerNext("7101", "7101");
+        AllSucceeded(Send("F:ORT:OPN:ANNU:0001:0002:12-05-2024"));
 
-        Assert.Equal(new[] { "7101A000100021205240", "7101A000100021205241" }, printer.Received);
+        Assert.Equal(new[] { "7101A000100021205240", "7101A000100021205241", "7101A000100021205240", "7101A000100021205241" },
+            printer.Received);
     }
 
     [Fact]
-    public void RtDocumentNotFoundStopsBeforeTheNextStep()
+    public void RtDocumentNotFoundOrPrinterErrorStopsBeforeTheNextStep()
     {
         Open();
         printer.AnswerNext("7101", "71010002000");
         printer.AnswerNext("7101", "71012000000");
+        printer.AnswerNext("7101", "710ERR05XY");
+        printer.AnswerNext("7101", "710ERR05XY");
 
         var reso = HelperMidedex.MidedexToCustom("F:ORT:OPN:RESO:0001:0002:12-05-2024:RESO MERCE");
         var annullo = HelperMidedex.MidedexToCustom("F:ORT:OPN:ANNU:0001:0002:12-05-2024");
+        var resoInErrore = HelperMidedex.MidedexToCustom("F:ORT:OPN:RESO:0001:0002:12-05-2024:RESO MERCE");
+        var annulloInErrore = HelperMidedex.MidedexToCustom("F:ORT:OPN:ANNU:0001:0002:12-05-2024");
 
         Assert.False(reso.Success);
         Assert.Equal(FailureReasons.RtDocumentNotFound, reso.FailureReason);
@@ -139,7 +152,12 @@ public class HelperMidedexTests : IDisposable
         Assert.False(annullo.Success);
         Assert.Equal(FailureReasons.RtDocumentNotFound, annullo.FailureReason);
         Assert.Equal("Impossibile effettuare l'annullo, documento non trovato", annullo.Message);
-        Assert.Equal(new[] { "7101R00010002120524010RESO MERCE", "7101A000100021205240" }, printer.Received);
+        Assert.False(resoInErrore.Success);
+        Assert.Equal("La stampante ha ritornato codice errore: ERR05", resoInErrore.Message);
+        Assert.False(annulloInErrore.Success);
+        Assert.Equal("La stampante ha ritornato codice errore: ERR05", annulloInErrore.Message);
+        Assert.Equal(new[] { "7101R00010002120524010RESO MERCE", "7101A000100021205240",
+            "7101R00010002120524010RESO MERCE", "7101A000100021205240" }, printer.Received);
     }
 
     [Fact]
@@ -195,6 +213,10 @@ public class HelperMidedexTests : IDisposable
         Assert.False(lost.Success);
         Assert.Equal(FailureReasons.Disconnection, lost.FailureReason);
         Assert.Equal("Stampante disconnessa e riconnessione automatica fallita", lost.Message);
+
+        // With no link opened at all, the send throws inside HelperMidedex.
+        typeof(HelperMidedex).GetField("_CeFCom", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Assert.False(HelperMidedex.MidedexToCustom("F:CAS:APE").Success);
     }
 
     [Fact]
