@@ -35,8 +35,8 @@ namespace RenvaNex
             // window.
             AutoUpdater.Synchronous = true;
         
-            AutoUpdater.Start("https://updates.example/download/setup/UpdaterMidedex.xml");
             AutoUpdater.UpdateFormSize = new System.Drawing.Size(800, 600);
+            AutoUpdater.Start("https://updates.example/download/setup/UpdaterMidedex.xml");
 
             base.OnStartup(e);
         }

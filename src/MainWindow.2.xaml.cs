@@ -33,7 +33,7 @@ namespace RenvaNex
             {
                 try
                 {
-                    MessageBox.Show(HelperMidedex.OpenEth(ip, porta));
+                    MessageBox.Show(HelperMidedex.OpenEth(ip, porta).ToString());
                 }
                 catch (Exception e)
                 {
@@ -90,6 +90,7 @@ namespace RenvaNex
             {
                 return;
             }
+            _watcherEventFiredCounter = 0;
 
             var read = System.IO.File.ReadAllText(e.FullPath);
             // Splits on both line-ending styles and drops blank lines, so each remaining line is
@@ -99,7 +100,6 @@ namespace RenvaNex
             {
                 HelperMidedex.MidedexToCustom(cmd);
             }
-            _watcherEventFiredCounter = 0;
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
