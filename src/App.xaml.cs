@@ -51,8 +51,8 @@ namespace RenvaNex
         {
             if (can_start)
             {
-                MainWindow M = new MainWindow();
-                M.Show();
+                MainWindow mainWindow = new MainWindow();
+                mainWindow.Show();
 
             }
         }

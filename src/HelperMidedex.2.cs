@@ -99,11 +99,11 @@ namespace RenvaNex
                 }
                 else if (type == "TXT")
                 {
-                    comandoResult = TestoGenetico(comandoSplit[3], "4003", "1");
+                    comandoResult = TestoGenerico(comandoSplit[3], "4003", "1");
                 }
                 else if (type == "TXD")
                 {
-                    comandoResult = TestoGenetico(comandoSplit[3], "4003", "4");
+                    comandoResult = TestoGenerico(comandoSplit[3], "4003", "4");
                 }
                 else if (type == "CLS")
                 {
@@ -160,11 +160,11 @@ namespace RenvaNex
                 }
                 else if (type == "TXT")
                 {
-                    comandoResult = TestoGenetico(comandoSplit[3], "3002", "1");
+                    comandoResult = TestoGenerico(comandoSplit[3], "3002", "1");
                 }
                 else if (type == "TXD")
                 {
-                    comandoResult = TestoGenetico(comandoSplit[3], "3002", "4");
+                    comandoResult = TestoGenerico(comandoSplit[3], "3002", "4");
                 }
                 else if (type == "STO" || type == "SCO")
                 {
@@ -278,7 +278,7 @@ namespace RenvaNex
             else
             {
                 //fiscale generico
-                comandoResult = TestoGenetico(comandoSplit[3], "3012");
+                comandoResult = TestoGenerico(comandoSplit[3], "3012");
             }
             return comandoResult;
         }
@@ -444,7 +444,7 @@ namespace RenvaNex
         /// Text line: command, height ("1" by default, "4" for the TXD variant), two-digit length,
         /// then the text cut to 32 characters.
         /// </summary>
-        private static string TestoGenetico(string testo, string command, string altezza = "1")
+        private static string TestoGenerico(string testo, string command, string altezza = "1")
         {
             //max 32 caratteri
             string descrizione = fixLenghtDescrizione(testo, 32);

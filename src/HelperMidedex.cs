@@ -262,11 +262,11 @@ namespace RenvaNex
                 }
                 else if (operation == "TXT")
                 {
-                    CustomPacket = TestoGenetico(comandoSplit[3], "4003", "1");
+                    CustomPacket = TestoGenerico(comandoSplit[3], "4003", "1");
                 }
                 else if (operation == "TXD")
                 {
-                    CustomPacket = TestoGenetico(comandoSplit[3], "4003", "4");
+                    CustomPacket = TestoGenerico(comandoSplit[3], "4003", "4");
                 }
                 else if (operation == "CLS")
                 {
@@ -357,22 +357,22 @@ namespace RenvaNex
                 {
                     if (!_subtotale)
                     {
-                        CustomPacket = TestoGenetico(comandoSplit[3], "3002", "1");
+                        CustomPacket = TestoGenerico(comandoSplit[3], "3002", "1");
                     }
                     else
                     {
-                        CustomPacket = TestoGenetico(comandoSplit[3], "3012", "1");
+                        CustomPacket = TestoGenerico(comandoSplit[3], "3012", "1");
                     }
                 }
                 else if (operation == "TXD")
                 {
                     if (!_subtotale)
                     {
-                        CustomPacket = TestoGenetico(comandoSplit[3], "3002", "4");
+                        CustomPacket = TestoGenerico(comandoSplit[3], "3002", "4");
                     }
                     else
                     {
-                        CustomPacket = TestoGenetico(comandoSplit[3], "3012", "4");
+                        CustomPacket = TestoGenerico(comandoSplit[3], "3012", "4");
                     }
                 }
                 else if (operation == "STO" || operation == "SCO")
@@ -545,7 +545,7 @@ namespace RenvaNex
             {
                 // Any other fiscal target is printed as text after the subtotal, using its fourth
                 // field.
-                CustomPacket = TestoGenetico(comandoSplit[3], "3012", "1");
+                CustomPacket = TestoGenerico(comandoSplit[3], "3012", "1");
             }
 
             return CustomPacket;
@@ -558,7 +558,7 @@ namespace RenvaNex
         private static string ResoRT(string[] comandoSplit, int opeNum)
         {
             string command = "7101";
-            string indicatroDocumento = "R";
+            string indicatoreDocumento = "R";
 
             string zNum = comandoSplit[4];
             string docNum = comandoSplit[5];
@@ -571,7 +571,7 @@ namespace RenvaNex
 
             StringBuilder stringBuilderResoRT = new StringBuilder();
 
-            stringBuilderResoRT.Append(command).Append(indicatroDocumento)
+            stringBuilderResoRT.Append(command).Append(indicatoreDocumento)
                 .Append(zNum).Append(docNum).Append(dataDocumento).Append(opeNum.ToString())
                 .Append(lunghezzaDescrizione2).Append(descrizione);
             Console.WriteLine(stringBuilderResoRT.ToString());
@@ -584,19 +584,19 @@ namespace RenvaNex
         private static string AnnulloDocumentoRT(string[] comandoSplit, int opeNum)
         {
             string command = "7101";
-            string indicatroDocumento = "A";
+            string indicatoreDocumento = "A";
 
             string zNum = comandoSplit[4];
             string docNum = comandoSplit[5];
             string[] dataSplit = comandoSplit[6].Split('-');
             string dataDocumento = dataSplit[0] + dataSplit[1] + dataSplit[2].Substring(2, 2);
 
-            StringBuilder stringBuilderResoRT = new StringBuilder();
+            StringBuilder stringBuilderAnnulloRT = new StringBuilder();
 
-            stringBuilderResoRT.Append(command).Append(indicatroDocumento)
+            stringBuilderAnnulloRT.Append(command).Append(indicatoreDocumento)
                 .Append(zNum).Append(docNum).Append(dataDocumento).Append(opeNum.ToString());
 
-            return stringBuilderResoRT.ToString();
+            return stringBuilderAnnulloRT.ToString();
         }
 
         /// <summary>
@@ -628,11 +628,11 @@ namespace RenvaNex
             string testoSubstring = fixLenghtDescrizione(testo, 248);
             string lunghezzaTesto = testoSubstring.Length.ToString("000");
 
-            StringBuilder stringBuilderLotteria = new StringBuilder();
-            stringBuilderLotteria.Append(command).Append(indicatoreVarchiPagina).Append(indicatoreTipologiaCarattere)
+            StringBuilder stringBuilderEan = new StringBuilder();
+            stringBuilderEan.Append(command).Append(indicatoreVarchiPagina).Append(indicatoreTipologiaCarattere)
                 .Append(tipologiaStampa).Append(lunghezzaTesto).Append(testoSubstring);
 
-            return stringBuilderLotteria.ToString();
+            return stringBuilderEan.ToString();
         }
         /// <summary>
         /// Layout: 3007, two-digit tender, two-digit quantity, description length, description,
@@ -693,7 +693,7 @@ namespace RenvaNex
         /// Layout: command, height digit, two-digit length, text cut to 32. For example, "GRAZIE"
         /// with 3002 gives "3002106GRAZIE".
         /// </summary>
-        private static string TestoGenetico(string testo, string command, string altezza = "1")
+        private static string TestoGenerico(string testo, string command, string altezza = "1")
         {
             string descrizioneSubString = fixLenghtDescrizione(testo, 32);
             string lunghezzaDescrizione2 = lunghezzaDescrizione(descrizioneSubString);

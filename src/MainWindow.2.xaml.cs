@@ -63,12 +63,12 @@ namespace RenvaNex
 
         private void Watch()
         {
-            string strCmdText = Settings.Default.Percorso;
+            string percorso = Settings.Default.Percorso;
             // Creates the folder if it is missing, so the watcher does not fail on a fresh
             // install.
-            System.IO.Directory.CreateDirectory(strCmdText);
+            System.IO.Directory.CreateDirectory(percorso);
             watcher = new System.IO.FileSystemWatcher();
-            watcher.Path = strCmdText;
+            watcher.Path = percorso;
             watcher.NotifyFilter = System.IO.NotifyFilters.LastWrite;
             // Only files whose name ends in FISC.txt are watched, and only write-time changes are
             // reported.

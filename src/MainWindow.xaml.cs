@@ -187,7 +187,7 @@ namespace RenvaNex
         string[] FixCodiceFiscale(string[] midedexLines)
         {
             //ho creato nuovo variabile, perche' non sempre il codice fiscale arrivava nella posizione giusta, adesso costruisco secondo elenco copiando linee piu' copia codice fiscale a posto giusto
-            string[] originalLines2 = new string[midedexLines.Length];
+            string[] reorderedLines = new string[midedexLines.Length];
             //variabile che contiene la linea del codice fiscale del cliente
             string customerFiscLine = null;
             //variabile che priende la posizione della linea di sotto totale ricevuta
@@ -197,7 +197,7 @@ namespace RenvaNex
             // The last line is never scanned, so a marker there is not recognised; it is copied
             // after the loop. Example with the subtotal before the fiscal code: A, SUB, B, FIS, C,
             // END becomes A, FIS, SUB, B, C, END.
-            for (int i = 0; i < originalLines2.Length - 1; i++)
+            for (int i = 0; i < reorderedLines.Length - 1; i++)
             {
                 if (midedexLines[i].StartsWith("F:SUB:TOT"))
                     subTotIndex = i;
@@ -209,7 +209,7 @@ namespace RenvaNex
 
                 // From the subtotal up to the fiscal line, lines move down one place to fill the
                 // slot the removed line left.
-                originalLines2[subTotIndex == -1 || customerFiscLine != null ? i : i + 1] = midedexLines[i];
+                reorderedLines[subTotIndex == -1 || customerFiscLine != null ? i : i + 1] = midedexLines[i];
 
             }
 
@@ -217,10 +217,10 @@ namespace RenvaNex
             // path too. A fiscal line before the subtotal is already in place and is kept there.
             if (customerFiscLine == null || subTotIndex == -1) return midedexLines;
 
-            originalLines2[originalLines2.Length - 1] = midedexLines[midedexLines.Length - 1];
-            originalLines2[subTotIndex] = customerFiscLine;
+            reorderedLines[reorderedLines.Length - 1] = midedexLines[midedexLines.Length - 1];
+            reorderedLines[subTotIndex] = customerFiscLine;
 
-            return originalLines2;
+            return reorderedLines;
         }
 
 
