@@ -215,9 +215,7 @@ namespace RenvaNex
             _CeFCom = new CeFCom();
             _CeFCom.CurrentProtocol = ProtocolTypeEnum.Ethernet;
             _CeFCom.LogLevel = LogLevelEnum.OnlyError;
-            int cefopen = Int32.MinValue;
-
-            cefopen = _CeFCom.CEFOpenEth(ip, porta);
+            int cefopen = _CeFCom.CEFOpenEth(ip, porta);
             uLogger.WriteToLogger(LogEventLevel.Debug, "Risultato connessione =" + cefopen);
 
             return _CeFCom.EthernetPortIsOpened;
@@ -671,7 +669,6 @@ namespace RenvaNex
             if (lenght == 8)
             {
                 midedexRigaScontrino.Descrizione = comandoSplit[3];
-                midedexRigaScontrino.Descrizione = comandoSplit[3];
                 midedexRigaScontrino.Qt = Decimal.Parse(comandoSplit[4], CultureInfo.InvariantCulture);
                 midedexRigaScontrino.Importo = Decimal.Parse(comandoSplit[5]) / 100;
                 midedexRigaScontrino.Dept = Int32.Parse(comandoSplit[6]);
@@ -679,7 +676,6 @@ namespace RenvaNex
             }
             else if (lenght == 7)
             {
-                midedexRigaScontrino.Descrizione = comandoSplit[3];
                 midedexRigaScontrino.Descrizione = comandoSplit[3];
                 midedexRigaScontrino.Importo = Decimal.Parse(comandoSplit[4]) / 100;
                 midedexRigaScontrino.Dept = Int32.Parse(comandoSplit[5]);
@@ -882,7 +878,7 @@ namespace RenvaNex
         {
             uLogger.WriteToLogger(LogEventLevel.Warning, "Richiesta  riconnessione");
             Thread.Sleep(1000);
-            OpenEth(Settings.Default.Ip.ToString(), Settings.Default.Porta);
+            OpenEth(Settings.Default.Ip, Settings.Default.Porta);
             _alreadyEnding = false;
         }
 
@@ -993,7 +989,7 @@ namespace RenvaNex
         /// </summary>
         private static StatusScontrino? DocumentStatus()
         {
-            MidedexResponse statusCommand = new MidedexResponse { Success = true, ConvertedCommand = "" + STATUS_SCONTRINO };
+            MidedexResponse statusCommand = new MidedexResponse { Success = true, ConvertedCommand = STATUS_SCONTRINO };
 
             WriteAndRead(statusCommand, out String read);
 

@@ -108,8 +108,7 @@ namespace RenvaNex
             //ip
 
             //porta
-            var p = 9100;
-            if (int.TryParse(Porta.Text, out p))
+            if (int.TryParse(Porta.Text, out var p))
             {
                 Settings.Default.Porta = p;
             }

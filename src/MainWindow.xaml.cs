@@ -124,7 +124,7 @@ namespace RenvaNex
             lock (fileLock)
             {
                 FileInfo fileInfo = new FileInfo(e.FullPath);
-                var op = RenvaNex.HelperMidedex.LeggiFile(e).Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                var op = HelperMidedex.LeggiFile(e).Split(new string[] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 op = FixCodiceFiscale(op);
 
@@ -160,7 +160,7 @@ namespace RenvaNex
                     }
                     catch (Exception ex)
                     {
-                        uLogger.WriteToLogger(LogEventLevel.Error, ex.Message.ToString());
+                        uLogger.WriteToLogger(LogEventLevel.Error, ex.Message);
                     }
                 }
                 else
@@ -173,7 +173,7 @@ namespace RenvaNex
                     }
                     catch (Exception ex)
                     {
-                        uLogger.WriteToLogger(LogEventLevel.Error, ex.Message.ToString());
+                        uLogger.WriteToLogger(LogEventLevel.Error, ex.Message);
                     }
                 }
 
@@ -227,9 +227,8 @@ namespace RenvaNex
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
             Settings.Default.Ip = Ip.Text;
-            int porta = 9100;
             // If parsing fails, the stored port keeps its old value.
-            if (int.TryParse(Porta.Text, out porta))
+            if (int.TryParse(Porta.Text, out int porta))
             {
                 Settings.Default.Porta = porta;
             }
