@@ -461,7 +461,6 @@ namespace RenvaNex
                             response.Success = false;
                             response.Message = "Impossibile effettuare l'annullo, documento non trovato";
                             response.FailureReason = FailureReasons.RtDocumentNotFound;
-                            response.ConvertedCommand = CustomPacket;
                             return "";
                         }
 
